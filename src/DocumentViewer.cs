@@ -469,7 +469,7 @@ namespace ActionCenter
 				// Terms of two characters or fewer are skipped, matching the rule used by Search.
 				if (search.Length <= 2)
 					continue;
-				string stemmedWord = Stem(search);
+				string stemmedWord = Stem(search.ToLower());
 				// All words sharing the stem are highlighted, so a search also marks other
 				// inflected forms found on the page.
 				List<string> stemmedWords = ReverseStem(stemmedWord);
