@@ -749,6 +749,7 @@ namespace ActionCenter
 					index = null;
 					indexFiles = null;
 					stemmedWords = null;
+					pathToIndex.Clear();
 					throw new Exception(Properties.Resources.strCouldNotLoadFulltextSearchIndex);
 				}
 			}
@@ -758,7 +759,17 @@ namespace ActionCenter
 		{
 			searchTimer.Stop();
 			listBoxTopics.Items.Clear();
-			string[] hits = Search(textBoxSearch.Text);
+			string[] hits;
+			try
+			{
+				hits = Search(textBoxSearch.Text);
+			}
+			catch (Exception ex)
+			{
+				// No archive or a broken index: the reason is shown instead of crashing.
+				MessageBox.Show(ex.Message);
+				return;
+			}
 			searchHits = new List<SearchHit>();
 			foreach (string hit in hits)
 			{
