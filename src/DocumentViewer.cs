@@ -343,15 +343,18 @@ namespace ActionCenter
 				int searchStart = 0;
 				while (true)
 				{
-					// Uppercase tags are searched first; a lowercase tag is only found once no
-					// uppercase one remains after searchStart.
+					// The nearer of an uppercase and a lowercase tag after searchStart is taken.
 					index = html.IndexOf("<IMG", searchStart);
-					if (index < 0)
-						index = html.IndexOf("<img", searchStart);
+					int lowerIndex = html.IndexOf("<img", searchStart);
+					if (index < 0 || (lowerIndex >= 0 && lowerIndex < index))
+						index = lowerIndex;
 					if (index < 0)
 						break;
 					int endIndex = html.IndexOf('>', index);
 					int srcStartIndex = html.IndexOf("src=\"", index);
+					// Without a double-quoted src after this tag, no later tag has one to inline.
+					if (srcStartIndex < 0)
+						break;
 					int imageEndIndex = html.IndexOf('"', srcStartIndex + 5);
 					string image = html.Substring(srcStartIndex + 5, imageEndIndex - srcStartIndex - 5); 
 					int depth = image.IndexOf("images/");
