@@ -64,7 +64,6 @@ namespace ActionCenter
 			if (dpiXProperty == null)
 				dpiXProperty = dpiYProperty;
 			int dpiX = (int)dpiXProperty.GetValue(null, null);
-			int dpiY = (int)dpiYProperty.GetValue(null, null);
 			int icon_size;
 			if (dpiX >= 192)
 				icon_size = 192;
@@ -305,7 +304,6 @@ namespace ActionCenter
 				{
 					// The fragment is stripped so the archive lookup uses the bare file path; the
 					// anchor itself is not used.
-					string path = url.Substring(index);
 					url = url.Substring(0, index);
 				}
 
