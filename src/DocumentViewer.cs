@@ -151,8 +151,7 @@ namespace ActionCenter
 				ms.Position = 0;
 				using (StreamReader sr = new StreamReader(ms))
 				{
-					string result = sr.ReadToEnd();
-					return result;
+					return sr.ReadToEnd();
 				}
 			}
 		}
@@ -172,8 +171,7 @@ namespace ActionCenter
 				{
 					while (!sr.EndOfStream)
 					{
-						string line = sr.ReadLine();
-						lines.Add(line);
+						lines.Add(sr.ReadLine());
 					}
 				}
 				return lines.ToArray();
@@ -219,8 +217,7 @@ namespace ActionCenter
 					width = 0;
 					height = 0;
 				}
-				string base64 = Convert.ToBase64String(bytes);
-				return base64;
+				return Convert.ToBase64String(bytes);
 			}
 		}
 
@@ -456,7 +453,7 @@ namespace ActionCenter
 				return;
 			// Each found range is wrapped in a highlight span; the range collapses after
 			// pasteHTML, so the next findText continues after it.
-			while (htmlRange.findText(search, 0x3fffffff, 0) == true)
+			while (htmlRange.findText(search, 0x3fffffff, 0))
 			{
 				htmlRange.pasteHTML(String.Format("<span style=\"background-color: {0};\">{1}</span>", "#CEE6FF", htmlRange.htmlText));
 			}
@@ -651,12 +648,10 @@ namespace ActionCenter
 				if (search.Length <= 2)
 					continue;
 				termCount++;
-				string lower = search.ToLower();
-				string stemmedWord = Stem(lower);
+				string stemmedWord = Stem(search.ToLower());
 				if (index.Keys.Contains(stemmedWord))
 				{
-					int[] iS = index[stemmedWord];
-					foreach (int i in iS)
+					foreach (int i in index[stemmedWord])
 					{
 						if (indices.Keys.Contains(i))
 							indices[i]++;
@@ -680,14 +675,12 @@ namespace ActionCenter
 
 		private string[] SplitSearchTerms(string searchText)
 		{
-			string[] searchList = searchText.Split(new char[] { '\r', '\n', '\t', ' ', ',', ';', '.', '!', '?', ':', '\'', '"', '(', ')', '[', ']', '{', '}', '@', '#', '$', '%', '^', '&', '*', '-', '_', '+', '=', '|', '\\', '/', '<', '>', '\u00A0', '‘', '’', '“', '”' });
-			return searchList;
+			return searchText.Split(new char[] { '\r', '\n', '\t', ' ', ',', ';', '.', '!', '?', ':', '\'', '"', '(', ')', '[', ']', '{', '}', '@', '#', '$', '%', '^', '&', '*', '-', '_', '+', '=', '|', '\\', '/', '<', '>', '\u00A0', '‘', '’', '“', '”' });
 		}
 
 		private string[] Search(string searchText)
 		{
-			string[] searchList = SplitSearchTerms(searchText);
-			return Search(searchList);
+			return Search(SplitSearchTerms(searchText));
 		}
 
 		private void LoadIndex()
@@ -810,8 +803,7 @@ namespace ActionCenter
 			if (i >= 0 && i < searchHits.Count)
 			{
 				requestHighlightHits = true;
-				SearchHit si = searchHits[i];
-				string path = indexFiles[si.fileIndex];
+				string path = indexFiles[searchHits[i].fileIndex];
 				SelectNode(path);
 				// If selecting the tree node already navigated, currentPath has changed and a
 				// second Navigate is skipped.
