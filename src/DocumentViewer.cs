@@ -708,9 +708,9 @@ namespace ActionCenter
 						}
 					}
 					indexFiles = ExtractLines("indexFiles.txt");
-					int ii = 0;
+					int fileIndex = 0;
 					foreach (string file in indexFiles)
-						pathToIndex.Add(file, ii++);
+						pathToIndex.Add(file, fileIndex++);
 					titles = ExtractLines("titles.txt");
 					stemmedWords = new Dictionary<string, string>();
 					reverseStemmedWords = new Dictionary<string, List<string>>();
