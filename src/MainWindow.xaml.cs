@@ -1,8 +1,6 @@
 namespace ActionCenter {
 	using System.Windows;
 	using System.Windows.Controls;
-	using Microsoft.Win32;
-	using mshtml;
 
 
 	/// <summary>
